@@ -18,6 +18,7 @@ namespace Zenrofen.VPR.VPR28Extension
     public enum DataUpdateStatus {Successful = 0, DownloadFailed = 1, CopyFailed = 2, Expired = 3, Unknown=4}
     [ComVisible(true)]
     [Guid("62A6785F-2E1F-4cef-9096-1C3B0A3143FD")]
+    [ProgId("VPRPhoneHome.VPRPhoneHome")]
     public class VPRPhoneHome : IDisposable
     {
         // constants

@@ -4,6 +4,7 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
+using Microsoft.VisualBasic;
 using Zenrofen.VPR.VPR28Extension;
 namespace Zenrofen.VPR.VPR28Extension.Tests
 {
@@ -30,7 +31,7 @@ namespace Zenrofen.VPR.VPR28Extension.Tests
 
         internal static VPRPhoneHome Create(string logFile)
         {
-            var phoneHome = new VPRPhoneHome();
+            var phoneHome = (VPRPhoneHome)Interaction.CreateObject("VPRPhoneHome.VPRPhoneHome");
             phoneHome.SetLogFilePath(logFile);
             return phoneHome;
         }
