@@ -57,7 +57,7 @@ namespace Zenrofen.VPR.VPR28Extension.Tests
             {
                 try
                 {
-                    Host.ApplyKey(phoneHome, "abcde12345", Path.Combine(_folder, "license.xml"));
+                    Host.ApplyKey(phoneHome, "abcde-12345fghij", Path.Combine(_folder, "license.xml"));
                     Assert.Equal((int)DataUpdateStatus.Expired, phoneHome.EndDoDataUpdate(Host.Await(phoneHome, phoneHome.BeginDoDataUpdate(dataFile))));
                     phoneHome.RecordDataUpdateAttempt(true);
                 }
@@ -67,7 +67,7 @@ namespace Zenrofen.VPR.VPR28Extension.Tests
                 }
             }
             Assert.Equal("old data", File.ReadAllText(dataFile));
-            Assert.Equal("ABCDE-12345\tfalse\nABCDE-12345\ttrue\n", File.ReadAllText(Path.Combine(_folder, "DataUpdateAttempts.txt")));
+            Assert.Equal("ABCDE-12345-FGHIJ\tfalse\nABCDE-12345-FGHIJ\ttrue\n", File.ReadAllText(Path.Combine(_folder, "DataUpdateAttempts.txt")));
         }
     }
 }
