@@ -21,8 +21,16 @@ namespace Zenrofen.VPR.VPR28Extension
         public static Stream Connect(int port)
         {
             var tcpListener = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-            tcpListener.Connect(IPAddress.Loopback, port);
-            return new NetworkStream(tcpListener);
+            try
+            {
+                tcpListener.Connect(IPAddress.Loopback, port);
+            }
+            catch
+            {
+                tcpListener.Close();
+                throw;
+            }
+            return new NetworkStream(tcpListener, true);
         }
         public static readonly int CloseProgramMessageId = 0;
         public static readonly int CopyFileMessageId = 1;
