@@ -11,7 +11,7 @@ namespace Zenrofen.VPR.VPR28Extension
         private string _lockName;
         private LockHelper(string lockName)
         {
-            _lockName = lockName;
+            _lockName = string.Intern(lockName);
             Monitor.Enter(_lockName);
         }
         public void Dispose()

@@ -1,4 +1,8 @@
+using System;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
 using Xunit;
 namespace Zenrofen.VPR.VPR28Extension.Tests
 {
@@ -101,6 +105,33 @@ namespace Zenrofen.VPR.VPR28Extension.Tests
             Assert.Contains("Read status code returned from high elevation copy process: 0", Logged);
             Assert.Contains("Read status code returned from high elevation copy process: 1", Logged);
             Assert.Contains("Read status code returned from high elevation copy process: 2", Logged);
+        }
+
+        [Fact]
+        public void TheCopyProgramsConnectionClosesWithItsStream()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            Stream stream = IpcHelper.Connect(((IPEndPoint)listener.LocalEndpoint).Port);
+            stream.Dispose();
+            using (Socket accepted = listener.AcceptSocket())
+            {
+                accepted.ReceiveTimeout = 2000;
+                Assert.Equal(0, accepted.Receive(new byte[1]));
+            }
+            GC.KeepAlive(stream);
+            listener.Stop();
+        }
+
+        [Fact]
+        public void ALockNameBuiltAtRuntimeIsTheSameLock()
+        {
+            using (LockHelper.Lock(new string('x', 3)))
+            {
+                var other = new Thread(() => { using (LockHelper.Lock(new string('x', 3))) { } });
+                other.Start();
+                Assert.False(other.Join(300));
+            }
         }
     }
 }
