@@ -55,9 +55,9 @@ namespace Zenrofen.VPR.VPR28Extension
         public VPRPhoneHome()
         {
             _clientLicense = new ClientLicense(DesawareActivationResourceName);
-            _asyncResults = new Hashtable();
-            _asyncCalls = new Hashtable();
-            _asyncExceptions = new Hashtable();
+            _asyncResults = Hashtable.Synchronized(new Hashtable());
+            _asyncCalls = Hashtable.Synchronized(new Hashtable());
+            _asyncExceptions = Hashtable.Synchronized(new Hashtable());
             _nextAsynchronousHandle = 0;
             _logFileName = null;
             _licenseStatus = LicenseStatus.Unknown;
@@ -140,7 +140,11 @@ namespace Zenrofen.VPR.VPR28Extension
             try
             {
                 EnsureLicenseWasVerified();
-                object remindMeDate = Registry.CurrentUser.CreateSubKey(VprKeyName).GetValue(RemindMeOnOrAfterKeyName);
+                object remindMeDate;
+                using (RegistryKey vprKey = Registry.CurrentUser.CreateSubKey(VprKeyName))
+                {
+                    remindMeDate = vprKey.GetValue(RemindMeOnOrAfterKeyName);
+                }
                 DateTime remindMeDateParsed;
                 if (DateTime.TryParse(remindMeDate.ToString(), out remindMeDateParsed))
                 {
@@ -169,8 +173,10 @@ namespace Zenrofen.VPR.VPR28Extension
             try
             {
                 EnsureLicenseWasVerified();
-                RegistryKey domydkey = Registry.CurrentUser.CreateSubKey(VprKeyName);
-                domydkey.SetValue(RemindMeOnOrAfterKeyName, DateTime.Now.ToUniversalTime().AddDays(numberOfDays).ToShortDateString());
+                using (RegistryKey domydkey = Registry.CurrentUser.CreateSubKey(VprKeyName))
+                {
+                    domydkey.SetValue(RemindMeOnOrAfterKeyName, DateTime.Now.ToUniversalTime().AddDays(numberOfDays).ToShortDateString());
+                }
             }
             catch (Exception exception)
             {
@@ -437,6 +443,7 @@ namespace Zenrofen.VPR.VPR28Extension
                     myLicenseKeyFileWriter.WriteLine(licenseKey);
                 }
                 CopyWithElevation(myTemporaryFile, Path.Combine(vprPath, LicenseKeyFile));
+                File.Delete(myTemporaryFile);
             }
             catch (Exception exception)
             {
@@ -459,6 +466,7 @@ namespace Zenrofen.VPR.VPR28Extension
                     myLicenseRegistrantFileWriter.WriteLine(registrant);
                 }
                 CopyWithElevation(myTemporaryFile, Path.Combine(vprPath, LicenseRegistrantFile));
+                File.Delete(myTemporaryFile);
             }
             catch (Exception exception)
             {
@@ -481,6 +489,7 @@ namespace Zenrofen.VPR.VPR28Extension
                     myLicenseOrganizationFileWriter.WriteLine(organization);
                 }
                 CopyWithElevation(myTemporaryFile, Path.Combine(vprPath, LicenseOrganizationFile));
+                File.Delete(myTemporaryFile);
             }
             catch (Exception exception)
             {
@@ -708,6 +717,7 @@ namespace Zenrofen.VPR.VPR28Extension
                     SaveLicenseData(e.XMLDoc, tempFile);
                     Log("Saved license to temp file: " + tempFile);
                     int copyLicenseResults = CopyWithElevation(tempFile, _permanentLicenseFilePath);
+                    File.Delete(tempFile);
                     if (copyLicenseResults == 0)
                     {
                         Log("Copied license file to permanent location: " + _permanentLicenseFilePath);
@@ -841,6 +851,7 @@ namespace Zenrofen.VPR.VPR28Extension
                         Log("Exception thrown while trying to copy database file: " + exception.Message);
                         status = DataUpdateStatus.CopyFailed;
                     }
+                    File.Delete(vprDataFileLocationAfterDownload);
                 }
             }
             else
