@@ -20,17 +20,17 @@ namespace Zenrofen.VPR.VPR28Extension
         }
         public static Stream Connect(int port)
         {
-            var tcpListener = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+            var socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
             try
             {
-                tcpListener.Connect(IPAddress.Loopback, port);
+                socket.Connect(IPAddress.Loopback, port);
             }
             catch
             {
-                tcpListener.Close();
+                socket.Close();
                 throw;
             }
-            return new NetworkStream(tcpListener, true);
+            return new NetworkStream(socket, true);
         }
         public static readonly int CloseProgramMessageId = 0;
         public static readonly int CopyFileMessageId = 1;

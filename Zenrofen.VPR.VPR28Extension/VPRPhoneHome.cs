@@ -173,9 +173,9 @@ namespace Zenrofen.VPR.VPR28Extension
             try
             {
                 EnsureLicenseWasVerified();
-                using (RegistryKey domydkey = Registry.CurrentUser.CreateSubKey(VprKeyName))
+                using (RegistryKey vprKey = Registry.CurrentUser.CreateSubKey(VprKeyName))
                 {
-                    domydkey.SetValue(RemindMeOnOrAfterKeyName, DateTime.Now.ToUniversalTime().AddDays(numberOfDays).ToShortDateString());
+                    vprKey.SetValue(RemindMeOnOrAfterKeyName, DateTime.Now.ToUniversalTime().AddDays(numberOfDays).ToShortDateString());
                 }
             }
             catch (Exception exception)

@@ -9,7 +9,7 @@ namespace Zenrofen.VPR.VPR28HighElevationCopy {
     // Description:
     //  Allows copying to a protected server share.
     //
-    //  If the arguments contains a string token representing an IPC handle, that handle is used
+    //  If the arguments contains a string token representing an IPC port, that port is used
     //  to read binary messages from a stream. The following messages are supported:
     //
     //  IpcHelper.CopyFileMessageId <String source path> <String destination path>
@@ -25,9 +25,9 @@ namespace Zenrofen.VPR.VPR28HighElevationCopy {
         private static void Main(string[] arguments) {
             try {
                 if (arguments.Length == 1) {
-                    int handle;
-                    if (int.TryParse(arguments[0], out handle)) {
-                        using (Stream stream = IpcHelper.Connect(handle))
+                    int port;
+                    if (int.TryParse(arguments[0], out port)) {
+                        using (Stream stream = IpcHelper.Connect(port))
                         using (BinaryReader reader = new BinaryReader(stream))
                         using (BinaryWriter writer = new BinaryWriter(stream)) {
                             while (true) {
